@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -12,7 +13,6 @@ namespace SDRSharpDriverDDE
     {
         DDE dde;
 
-        // As Program joins them: DDE may report before the window shows
         void Start(string trackingLine)
         {
             File.Delete("Orbitron.Tracking");
@@ -44,14 +44,15 @@ namespace SDRSharpDriverDDE
         [Fact]
         public void TrackingIsShownAndPublished()
         {
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
             Start("SNNOAA_19 AZ200.5 EL10.25 DN137100000");
-            AssertShown("NOAA 19|200.5|10.25|137100000");
+            AssertShown("NOAA 19|200,5|10,25|137100000");
             var subscriber = Process.Start(new ProcessStartInfo("mosquitto_sub", "-t /OrbitronDDE/# -v -C 4 -W 5") {
                 UseShellExecute = false, RedirectStandardOutput = true });
             Assert.Equal("/OrbitronDDE/Object NOAA 19\n/OrbitronDDE/Azimuth 200.5\n/OrbitronDDE/Elevation 10.25\n"
                 + "/OrbitronDDE/Downlink 137100000\n", subscriber.StandardOutput.ReadToEnd());
             File.AppendAllText("Orbitron.Tracking", "SNISS AZ120.25 EL45.5 DN145800000\n");
-            AssertShown("ISS|120.25|45.5|145800000");
+            AssertShown("ISS|120,25|45,5|145800000");
         }
 
         [Fact]

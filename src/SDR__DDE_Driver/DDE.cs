@@ -3,6 +3,7 @@ using NDde.Client;
 using uPLibrary.Networking.M2Mqtt;
 using uPLibrary.Networking.M2Mqtt.Messages;
 using System.Text;
+using System.Globalization;
 
 namespace SDRSharpDriverDDE
 {
@@ -18,7 +19,13 @@ namespace SDRSharpDriverDDE
             // Connect to local MQTT server
             string serverAddress = "127.0.0.1";
             clientMqtt = new uPLibrary.Networking.M2Mqtt.MqttClient(serverAddress);
-            clientMqtt.Connect("OrbitronDDESender");
+            try {
+                clientMqtt.Connect("OrbitronDDESender");
+            }
+            catch (Exception)
+            {
+                Program.MainWnd.TargetObject = "Error connecting to MQTT";
+            }
         }
 
         ~DDE()
@@ -86,8 +93,8 @@ namespace SDRSharpDriverDDE
             {
                 string[] tuples = ddeText.Split(' ');
                 string objName =  tuples[0].Replace("SN", "").Replace("_", " ");
-                double azimuth = Double.Parse(tuples[1].Replace("AZ", ""));
-                double elevation = Double.Parse(tuples[2].Replace("EL", ""));
+                double azimuth = Double.Parse(tuples[1].Replace("AZ", ""), CultureInfo.InvariantCulture);
+                double elevation = Double.Parse(tuples[2].Replace("EL", ""), CultureInfo.InvariantCulture);
                 int downlink = Int32.Parse(tuples[3].Replace("DN", ""));
                 return Tuple.Create(objName, azimuth, elevation, downlink);
             }
@@ -109,9 +116,12 @@ namespace SDRSharpDriverDDE
 
         void SendMqtt(Tuple<string, double, double, int> ddeData)
         {
+            if (!clientMqtt.IsConnected) {
+                return;
+            }
             clientMqtt.Publish("/OrbitronDDE/Object", Encoding.UTF8.GetBytes(ddeData.Item1), MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, true);
-            clientMqtt.Publish("/OrbitronDDE/Azimuth", Encoding.UTF8.GetBytes(ddeData.Item2.ToString()), MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, true);
-            clientMqtt.Publish("/OrbitronDDE/Elevation", Encoding.UTF8.GetBytes(ddeData.Item3.ToString()), MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, true);
+            clientMqtt.Publish("/OrbitronDDE/Azimuth", Encoding.UTF8.GetBytes(ddeData.Item2.ToString(CultureInfo.InvariantCulture)), MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, true);
+            clientMqtt.Publish("/OrbitronDDE/Elevation", Encoding.UTF8.GetBytes(ddeData.Item3.ToString(CultureInfo.InvariantCulture)), MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, true);
             clientMqtt.Publish("/OrbitronDDE/Downlink", Encoding.UTF8.GetBytes(ddeData.Item4.ToString()), MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, true);
         }
     }

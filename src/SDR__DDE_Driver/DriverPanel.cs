@@ -5,13 +5,12 @@ namespace SDRSharpDriverDDE
 {
     public class DriverPanel : Form
     {
-        string[] values = { "", "", "", "" };
+        string[] values = new string[4];
         Label[] labels = new Label[4];
 
         public DriverPanel()
         {
             Text = "Orbitron DDE";
-            ClientSize = new Size(300, 110);
             string[] captions = { "Object", "Azimuth", "Elevation", "Downlink" };
             for (int i = 0; i < 4; i++) {
                 Controls.Add(new Label { Text = captions[i], Location = new Point(10, 10 + i * 25), AutoSize = true });
@@ -25,7 +24,7 @@ namespace SDRSharpDriverDDE
         public string TargetElevation { set { SetValue(2, value); } }
         public string TargetDownlink { set { SetValue(3, value); } }
 
-        // Called from the DDE thread, maybe before the handle exists: Load shows them
+        // Runs on the DDE thread; Load shows earlier values
         void SetValue(int index, string value)
         {
             values[index] = value;

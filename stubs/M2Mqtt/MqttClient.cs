@@ -1,5 +1,4 @@
-// Stand-in for the M2Mqtt package, which NuGet does not serve here:
-// a small MQTT 3.1.1 client over TCP port 1883, with only what DDE.cs calls.
+// Stand-in for the M2Mqtt package: a small MQTT 3.1.1 client over TCP port 1883.
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -31,10 +30,10 @@ namespace uPLibrary.Networking.M2Mqtt
         public void Connect(string clientId)
         {
             reader = new BinaryReader(new TcpClient(brokerHostName, 1883).GetStream());
-            // Protocol "MQTT" level 4, clean session, no keep-alive
+            // Level 4, clean session, no keep-alive
             Send(0x10, Concat(EncodeString("MQTT"), new byte[] { 4, 2, 0, 0 }, EncodeString(clientId)));
             if (Read()[1] != 0) {
-                throw new IOException("MQTT broker refused the connection");
+                throw new IOException();
             }
             IsConnected = true;
         }

@@ -1,6 +1,5 @@
-// Stand-in for the NDde package, Windows DDE and Orbitron, which do not exist here:
-// <service>.<topic> is a file in the working directory (Orbitron.Tracking), a tracking
-// line an update; about once a second Advise is raised with each line added since.
+// Stand-in for NDde, Windows DDE and Orbitron: <service>.<topic> is a file in the working
+// directory, each line added to it an update, raised within a second.
 using System;
 using System.IO;
 using System.Threading;
@@ -14,12 +13,12 @@ namespace NDde
 
 namespace NDde.Client
 {
-    public class DdeAdviseEventArgs : EventArgs
+    public class DdeAdviseEventArgs
     {
         public string Text;
     }
 
-    public class DdeClient : IDisposable
+    public class DdeClient
     {
         string fileName;
         ManualResetEvent disconnected = new ManualResetEvent(false);
