@@ -9,7 +9,7 @@ namespace SDRSharpDriverDDE
 {
     class DDE
     {
-        public NDde.Client.DdeClient clientDDE;
+        public DdeClient clientDDE;
         public MqttClient clientMqtt;
 
         public DDE()
@@ -18,7 +18,7 @@ namespace SDRSharpDriverDDE
             ConfigDDE();
             // Connect to local MQTT server
             string serverAddress = "127.0.0.1";
-            clientMqtt = new uPLibrary.Networking.M2Mqtt.MqttClient(serverAddress);
+            clientMqtt = new MqttClient(serverAddress);
             try {
                 clientMqtt.Connect("OrbitronDDESender");
             }

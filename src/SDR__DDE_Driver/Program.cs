@@ -8,7 +8,7 @@ namespace SDRSharpDriverDDE
     {
         public static DDE DDEObj;
         static Thread DDEThread;
-        public static SDRSharpDriverDDE.DriverPanel MainWnd;
+        public static DriverPanel MainWnd;
 
         /// <summary>
         /// Main entry point for the application.
@@ -19,7 +19,7 @@ namespace SDRSharpDriverDDE
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            MainWnd = new SDRSharpDriverDDE.DriverPanel();
+            MainWnd = new DriverPanel();
             DDEThread = new Thread(DDEThreadStart);
             DDEThread.Start();
             Application.Run(MainWnd);
