@@ -111,7 +111,6 @@ namespace SDRSharpDriverDDE
             Program.MainWnd.TargetAzimuth = ddeData.Item2.ToString();
             Program.MainWnd.TargetElevation = ddeData.Item3.ToString();
             Program.MainWnd.TargetDownlink = ddeData.Item4.ToString();
-            return;
         }
 
         void SendMqtt(Tuple<string, double, double, int> ddeData)
